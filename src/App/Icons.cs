@@ -4,6 +4,14 @@ using System.Drawing.Drawing2D;
 
 namespace ExcelMerger.App
 {
+    /// <summary>The icons that <see cref="Icons.Draw"/> knows how to draw.</summary>
+    public enum Glyph
+    {
+        Min, Max, Restore, Close, Check, Play, Stop, Folder, FolderOpen, Sheet, Grid, File, Layers, Rows, Columns,
+        Chart, Sliders, Info, Help, Bolt, Sparkle, ChevronDown, ChevronRight, ArrowRight, Menu, Search, Export, Copy,
+        Trash, Target, Clock, Plus, Merge
+    }
+
     /// <summary>
     /// Draws every icon on a 24x24 design grid scaled into the target rectangle, so one set of
     /// coordinates serves any icon size.

@@ -8,7 +8,9 @@ public enum LogLevel
     Info,
     Success,
     Warning,
-    Error
+    Error,
+    /// <summary>阶段性步骤（进度里程碑），加粗显示。</summary>
+    Step
 }
 
 /// <summary>

@@ -41,6 +41,9 @@ namespace ExcelMerger.Controls
         /// <summary>文件列表有增减。</summary>
         public event EventHandler FilesChanged;
 
+        /// <summary>用户点选了另一行（预览随之切换）。</summary>
+        public event EventHandler SelectionChanged;
+
         public IReadOnlyList<SourceFile> Files { get { return _files; } }
         public int Count { get { return _files.Count; } }
         public SourceFile SelectedFile { get { return _selected >= 0 && _selected < _files.Count ? _files[_selected] : null; } }
@@ -336,6 +339,7 @@ namespace ExcelMerger.Controls
             {
                 _selected = idx;
                 Invalidate();
+                if (SelectionChanged != null) SelectionChanged(this, EventArgs.Empty);
             }
         }
 

@@ -5,6 +5,17 @@ using System.Linq;
 
 namespace ExcelMerger.Core
 {
+    /// <summary>三种合并方式，每种对应一个功能页。</summary>
+    public enum MergeMode
+    {
+        /// <summary>所有工作表合并为一张工作表。</summary>
+        ToOneSheet,
+        /// <summary>所有工作表并入一个工作簿，各自保留为一张表。</summary>
+        ToOneWorkbook,
+        /// <summary>同名工作表合并为一张，每个表名一张。</summary>
+        BySheetName
+    }
+
     /// <summary>工作表摘要信息（用于添加文件时的快速分析）。</summary>
     public sealed class SheetInfo
     {

@@ -48,7 +48,7 @@ namespace ExcelMerger.Forms
 
         private readonly CaptionBar _caption = new CaptionBar();
         private readonly Sidebar _sidebar = new Sidebar();
-        private readonly Panel _host = new Panel();
+        private readonly Panel _host = new HostPanel();
         private readonly List<NavButton> _navs = new List<NavButton>();
         private readonly List<string> _navTitles = new List<string>();
         private readonly IconButton _btnMin = new IconButton();
@@ -103,7 +103,7 @@ namespace ExcelMerger.Forms
             _sidebar.BackColor = Theme.P.SideBottom;
             _sidebar.SectionText = "功能菜单";
             _sidebar.NavTop = 54;                // 标题下方“功能菜单”卡片的起始 y
-            _sidebar.FootNote = "本地离线运行 · 文件不上传"; _sidebar.VersionText = "版本 " + Version;
+            _sidebar.FootNote = "本地离线运行 · 文件不上传"; _sidebar.VersionText = "版本 " + AppInfo.Version;
             Controls.Add(_sidebar);
 
             _host.BackColor = Theme.P.AppBg;
@@ -260,6 +260,9 @@ namespace ExcelMerger.Forms
             else if (e.KeyCode == Keys.Escape && Work.IsRunning) { Work.CancelMerge(); e.Handled = true; }
             base.OnKeyDown(e);
         }
+
+        /// <summary>工作区容器：和页面一样把窗口边缘的命中交给窗体，右、下边缘才能拖拽缩放。</summary>
+        private sealed class HostPanel : TPanel { }
 
         // ---- 轻提示：在窗体客户区内显示一条自动消失的消息 ----
         public void Toast(string message, Glyph icon = Glyph.Check, Color? accent = null)
