@@ -90,12 +90,13 @@ public static class VersionGate
     /// The answer that stops this version from starting, or null to let it start: no address, a
     /// network failure, a timeout and a rejected answer all let it start.
     /// </summary>
-    public static CheckInfo Check(InstallReport.Config config, string installId)
+    public static CheckInfo Check(InstallReport.Config config, string statePath)
     {
         string url = ResolveCheckEndpoint(config);
         if (url.Length == 0) return null;
         try
         {
+            string installId = InstallReportState.Load(statePath).InstallId;
             var (status, body) = InstallReport.PostAsync(url, installId, TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
             if (status < 200 || status > 299 || !TryParseCheck(body, out CheckInfo info, out _)) return null;
             return info.Action == "upgrade" && NeedsUpgrade(AppInfo.Version, info.MinVersion) ? info : null;

@@ -71,13 +71,14 @@ public class StatsTests
     public void UpgradeAnswerStopsAndFailedCheckPasses()
     {
         InstallReport.Config config;
+        string state = Path.Combine(Files.NewDir(), "install-report.json");
         using (var server = new Server("{\"ok\":true,\"action\":\"upgrade\",\"min_version\":\"9.0.0\",\"download_url\":\"http://127.0.0.1/dl\"}"))
         {
             config = new InstallReport.Config { Endpoint = server.Root + "install" };
-            VersionGate.CheckInfo block = VersionGate.Check(config, "id-1");
+            VersionGate.CheckInfo block = VersionGate.Check(config, state);
             Assert.Equal("http://127.0.0.1/dl", block?.DownloadUrl);
             Assert.StartsWith("/api/v1/check ", Assert.Single(server.Requests));
         }
-        Assert.Null(VersionGate.Check(config, "id-1"));
+        Assert.Null(VersionGate.Check(config, state));
     }
 }

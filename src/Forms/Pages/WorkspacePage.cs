@@ -71,11 +71,13 @@ namespace ExcelMerger.Forms.Pages
 
             // The source-column option belongs to the one-sheet and same-name modes, the file-name
             // prefix to the workbook mode.
-            _chkSource.Visible = mode != MergeMode.ToOneWorkbook;
-            _chkPrefix.Visible = mode == MergeMode.ToOneWorkbook;
             _shownChecks = new[] { _chkHeader, _chkSkipHeader, _chkFormat, mode == MergeMode.ToOneWorkbook ? _chkPrefix : _chkSource, _chkSubfolder, _chkOpen };
-            foreach (CheckBox c in new[] { _chkHeader, _chkSkipHeader, _chkFormat, _chkSource, _chkPrefix, _chkSubfolder, _chkOpen })
+            CheckBox[] checks = { _chkHeader, _chkSkipHeader, _chkFormat, _chkSource, _chkPrefix, _chkSubfolder, _chkOpen };
+            foreach (CheckBox c in checks)
+            {
+                c.Visible = _shownChecks.Contains(c);
                 c.CheckedChanged += delegate { StoreOptions(); };
+            }
             _txtDir.TextChanged += delegate { StoreOptions(); };
             _txtName.TextChanged += delegate { StoreOptions(); };
 
@@ -90,8 +92,8 @@ namespace ExcelMerger.Forms.Pages
             _grid.ColumnHeadersDefaultCellStyle.Font = Theme.FontSmallBold;
             _grid.DefaultCellStyle.Font = Theme.FontSmall;
 
-            Controls.AddRange(new Control[] { _files, _chkHeader, _chkSkipHeader, _chkFormat, _chkSource, _chkPrefix, _chkSubfolder, _chkOpen,
-                _lblDir, _lblName, _txtDir, _txtName, _btnDir, _btnStart, _btnCancel, _progress, _log, _grid });
+            Controls.AddRange(checks);
+            Controls.AddRange(new Control[] { _files, _lblDir, _lblName, _txtDir, _txtName, _btnDir, _btnStart, _btnCancel, _progress, _log, _grid });
             LayoutPage();
         }
 
@@ -325,6 +327,7 @@ namespace ExcelMerger.Forms.Pages
             }
             catch (Exception ex)
             {
+                if (f != _files.SelectedFile) return;
                 _previewText = "预览失败：" + ex.Message;
             }
             Invalidate(_previewCard);
