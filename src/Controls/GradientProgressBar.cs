@@ -129,6 +129,7 @@ namespace ExcelMerger.Controls
                     g.FillRectangle(br, bx, 0, band, track.Height);
                 }
                 g.Clip = old;
+                old.Dispose();
             }
         }
 

@@ -468,6 +468,7 @@ namespace ExcelMerger.Controls
             }
 
             g.Clip = oldClip;
+            oldClip.Dispose();
 
             // 滚动条
             int max = MaxScroll();

@@ -484,8 +484,8 @@ namespace ExcelMerger.Core
                     {
                         try
                         {
-                            g.Sheet.Column(g.DataColumns + 1).Width = 26;
-                            g.Sheet.Column(g.DataColumns + 2).Width = 16;
+                            g.Sheet.Column(Math.Max(1, g.DataColumns) + 1).Width = 26;
+                            g.Sheet.Column(Math.Max(1, g.DataColumns) + 2).Width = 16;
                         }
                         catch { }
                     }

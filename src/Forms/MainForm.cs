@@ -255,6 +255,8 @@ namespace ExcelMerger.Forms
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
+            // Work would clamp the About page to the last merge page and drive it unseen.
+            if (_index >= _works.Length) { base.OnKeyDown(e); return; }
             if (e.Control && e.KeyCode == Keys.O) { Work.BrowseSources(); e.Handled = true; }
             else if (e.KeyCode == Keys.F5) { Work.StartMerge(); e.Handled = true; }
             else if (e.KeyCode == Keys.Escape && Work.IsRunning) { Work.CancelMerge(); e.Handled = true; }

@@ -48,6 +48,7 @@ public class PageTests
             Ui.Key(form, Keys.F5);
             Assert.True(page.IsRunning);
             Ui.Pump(() => !page.IsRunning);
+            Assert.Contains(log.Entries, e => e.Level == LogLevel.Step && e.Message.StartsWith("开始合并 2 个文件"));
             using (var wb = new XLWorkbook(Path.Combine(outDir, "页面结果.xlsx")))
                 Assert.Equal("B-3", wb.Worksheets.Single().Cell(6, 1).GetString());
             Assert.Contains(log.Entries, e => e.Level == LogLevel.Success && e.Message.Contains("页面结果.xlsx"));
@@ -61,6 +62,12 @@ public class PageTests
         string outDir = Path.Combine(Files.NewDir(), "out");
         OnFirstPage(outDir, (form, page, log) =>
         {
+            // On the About page no merge page is in view, so F5 must reach none of them.
+            form.SwitchPage(3);
+            Ui.Key(form, Keys.F5);
+            Assert.Empty(Ui.Find<Toast>(form));
+            form.SwitchPage(0);
+
             Ui.Key(form, Keys.F5);
             Assert.False(page.IsRunning);
             Assert.Equal(LogLevel.Warning, log.Entries.Single().Level);
