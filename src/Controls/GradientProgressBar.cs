@@ -83,17 +83,17 @@ namespace ExcelMerger.Controls
                 int seg = Math.Max(60, (int)(Width * 0.30));
                 float x = (float)((Math.Sin(_phase * Math.PI) * 0.5 + 0.5) * (Width + seg)) - seg;
 
-                Rectangle seg2 = new Rectangle((int)x, 0, seg, track.Height);
+                Rectangle segment = new Rectangle((int)x, 0, seg, track.Height);
                 // LinearGradientBrush throws on a zero-sized rectangle, hence the Math.Max(1, …)
                 // guards here and below.
-                using (LinearGradientBrush br = new LinearGradientBrush(new Rectangle(seg2.X, 0, Math.Max(1, seg2.Width), Math.Max(1, seg2.Height)), Gfx.Alpha(p.Accent, 0), p.AccentAlt, 0f))
+                using (LinearGradientBrush br = new LinearGradientBrush(new Rectangle(segment.X, 0, Math.Max(1, segment.Width), Math.Max(1, segment.Height)), Gfx.Alpha(p.Accent, 0), p.AccentAlt, 0f))
                 {
                     br.InterpolationColors = new ColorBlend
                     {
                         Colors = new Color[] { Gfx.Alpha(p.Accent, 0), p.Accent, p.AccentAlt, Gfx.Alpha(p.AccentAlt, 0) },
                         Positions = new float[] { 0f, 0.3f, 0.7f, 1f }
                     };
-                    Gfx.FillRound(g, seg2, radius, br);
+                    Gfx.FillRound(g, segment, radius, br);
                 }
                 return;
             }

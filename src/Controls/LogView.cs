@@ -59,13 +59,13 @@ public class LogView : TControl
     {
         var g = e.Graphics;
         Gfx.SetQuality(g);
-        var P = Theme.P;
+        var p = Theme.P;
         using (var bg = new SolidBrush(Fill ?? SurfaceColor)) g.FillRectangle(bg, ClientRectangle);
 
         if (_entries.Count == 0)
         {
-            Icons.Draw(g, Glyph.Clock, new RectangleF(16, Height / 2f - 9, 18, 18), Gfx.Alpha(P.TextMuted, 130), 1.6f);
-            Gfx.Text(g, "等待任务开始…", Theme.FontSmall, P.TextMuted, new Rectangle(44, 0, Width - 60, Height), ContentAlignment.MiddleLeft);
+            Icons.Draw(g, Glyph.Clock, new RectangleF(16, Height / 2f - 9, 18, 18), Gfx.Alpha(p.TextMuted, 130), 1.6f);
+            Gfx.Text(g, "等待任务开始…", Theme.FontSmall, p.TextMuted, new Rectangle(44, 0, Width - 60, Height), ContentAlignment.MiddleLeft);
             return;
         }
 
@@ -82,14 +82,14 @@ public class LogView : TControl
             var entry = _entries[i];
             Color levelColor = entry.Level switch
             {
-                LogLevel.Success => P.Success, LogLevel.Warning => P.Warning,
-                LogLevel.Error => P.Danger, LogLevel.Step => P.Accent, _ => P.TextMuted
+                LogLevel.Success => p.Success, LogLevel.Warning => p.Warning,
+                LogLevel.Error => p.Danger, LogLevel.Step => p.Accent, _ => p.TextMuted
             };
             using (var dot = new SolidBrush(levelColor)) g.FillEllipse(dot, 16, y + 11 - 3, 6, 6);
-            Gfx.Text(g, entry.Time.ToString("HH:mm:ss"), Theme.FontNum, Gfx.Alpha(P.TextMuted, 210),
+            Gfx.Text(g, entry.Time.ToString("HH:mm:ss"), Theme.FontNum, Gfx.Alpha(p.TextMuted, 210),
                 new Rectangle(30, y, 58, RowH), ContentAlignment.MiddleLeft);
             Gfx.Text(g, entry.Message, entry.Level == LogLevel.Step ? Theme.FontSmallBold : Theme.FontSmall,
-                entry.Level == LogLevel.Error ? P.Danger : entry.Level == LogLevel.Step ? P.TextPrimary : P.TextSecondary,
+                entry.Level == LogLevel.Error ? p.Danger : entry.Level == LogLevel.Step ? p.TextPrimary : p.TextSecondary,
                 new Rectangle(92, y, Width - 104, RowH), ContentAlignment.MiddleLeft);
         }
         g.ResetClip();
@@ -103,7 +103,7 @@ public class LogView : TControl
             // MaxScroll is positive here, so the division is safe and the thumb top runs from 0 to
             // Height - barH.
             int barY = (int)((float)_scroll / MaxScroll * (Height - barH));
-            Gfx.FillRound(g, new Rectangle(Width - 5, barY, 3, barH), 2, Gfx.Alpha(P.TextMuted, 120));
+            Gfx.FillRound(g, new Rectangle(Width - 5, barY, 3, barH), 2, Gfx.Alpha(p.TextMuted, 120));
         }
     }
 }

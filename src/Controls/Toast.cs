@@ -71,16 +71,16 @@ public class Toast : TControl
     {
         var g = e.Graphics;
         Gfx.SetQuality(g);
-        var P = Theme.P;
+        var p = Theme.P;
         var rect = new Rectangle(0, 0, Width - 1, Height - 1);
         // Alpha is clamped because fade-out can drive it below zero before the final tick.
         int sa = (int)(255 * Num.Clamp(_alpha, 0f, 1f));
         Gfx.SoftShadow(g, rect, 11, Gfx.Alpha(Color.Black, (int)(70 * _alpha)), 6, 3);
-        Gfx.FillRound(g, rect, 11, Gfx.Alpha(P.Card, sa));
-        Gfx.StrokeRound(g, rect, 11, Gfx.Alpha(P.CardBorder, sa), 1);
+        Gfx.FillRound(g, rect, 11, Gfx.Alpha(p.Card, sa));
+        Gfx.StrokeRound(g, rect, 11, Gfx.Alpha(p.CardBorder, sa), 1);
         using (var b = new SolidBrush(Gfx.Alpha(_accent, sa))) g.FillEllipse(b, 14, Height / 2 - 10, 20, 20);
         Icons.Draw(g, _icon, new RectangleF(18.5f, Height / 2f - 5.5f, 11, 11), Gfx.Alpha(Color.White, sa), 2f);
-        Gfx.Text(g, _message, Theme.FontBodyBold, Gfx.Alpha(P.TextPrimary, sa), new Rectangle(44, 0, Width - 58, Height),
+        Gfx.Text(g, _message, Theme.FontBodyBold, Gfx.Alpha(p.TextPrimary, sa), new Rectangle(44, 0, Width - 58, Height),
             ContentAlignment.MiddleLeft, true);
     }
 

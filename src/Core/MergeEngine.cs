@@ -148,10 +148,10 @@ namespace ExcelMerger.Core
                                     var hc = ws.Cell(1, c);
                                     if (string.IsNullOrWhiteSpace(hc.GetFormattedString()))
                                     {
-                                        string name2 = srcWs.Cell(1, c).GetFormattedString().Trim();
-                                        if (name2.Length > 0)
+                                        string headerName = srcWs.Cell(1, c).GetFormattedString().Trim();
+                                        if (headerName.Length > 0)
                                         {
-                                            hc.Value = name2;
+                                            hc.Value = headerName;
                                             if (o.KeepFormatting)
                                             {
                                                 try { hc.Style = srcWs.Cell(1, c).Style; } catch { }
@@ -430,10 +430,10 @@ namespace ExcelMerger.Core
                                     var hc = g.Sheet.Cell(1, c);
                                     if (string.IsNullOrWhiteSpace(hc.GetFormattedString()))
                                     {
-                                        string nm = srcWs.Cell(1, c).GetFormattedString().Trim();
-                                        if (nm.Length > 0)
+                                        string headerName = srcWs.Cell(1, c).GetFormattedString().Trim();
+                                        if (headerName.Length > 0)
                                         {
-                                            hc.Value = nm;
+                                            hc.Value = headerName;
                                             if (o.KeepFormatting) { try { hc.Style = srcWs.Cell(1, c).Style; } catch { } }
                                         }
                                     }
