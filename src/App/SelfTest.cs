@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -264,7 +263,7 @@ public static class SelfTest
                 var prev = ExcelService.LoadPreview(ws, maxRows: 20, maxColumns: 5);
                 // 20 rows come back because maxRows caps the 60 data rows, which is also why
                 // Truncated must be true.
-                Check("预览·行数", prev.Rows.Count == 20, $"期望 {20} 实际 {prev.Rows.Count}");
+                Check("预览·行数", prev.Rows.Count == 20, $"期望 20 实际 {prev.Rows.Count}");
                 // 61 = the header row + 60 data rows, so TotalRows counts the header.
                 Check("预览·总行数", prev.TotalRows == 61, $"期望 61 实际 {prev.TotalRows}");
                 Check("预览·列名", prev.Headers[1] == "城市", string.Join("|", prev.Headers));

@@ -478,7 +478,7 @@ namespace ExcelMerger.Controls
                 // Thumb length is the visible share of the content, at least 20 px. For example, a
                 // 106 px list over 145 px of content gives 77 px, travelling 29 px as _scroll goes
                 // from 0 to 39.
-                int thumb = System.Math.Max(RemoveBox, (int)((float)list.Height / content * list.Height));
+                int thumb = Math.Max(20, (int)((float)list.Height / content * list.Height));
                 int thumbY = list.Y + (int)((float)_scroll / max * (list.Height - thumb));
                 Gfx.FillRound(g, new Rectangle(list.Right - 2, thumbY, 3, thumb), 2, Gfx.Alpha(p.TextMuted, 120));
             }

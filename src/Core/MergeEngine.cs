@@ -270,7 +270,7 @@ namespace ExcelMerger.Core
                                     srcWs.CopyTo(wb, target);
                                     copiedNatively = true;
                                 }
-                                catch { copiedNatively = false; }
+                                catch { }
                             }
 
                             if (!copiedNatively)

@@ -27,7 +27,6 @@ namespace ExcelMerger.Forms
         public static MainForm Instance { get; private set; }
 
         public const string AppName = "ExcelMerger";
-        public const string Version = "1.0.0";
 
         // 每种合并模式各一个工作区，整体切页
         private readonly WorkspacePage[] _works;
@@ -91,9 +90,9 @@ namespace ExcelMerger.Forms
             };
             _btnMin.Icon = Glyph.Min; _btnMax.Icon = Glyph.Max; _btnClose.Icon = Glyph.Close;
             _btnClose.HoverColor = Theme.P.Danger; _btnMin.HoverColor = _btnMax.HoverColor = Theme.P.Accent;
-            _btnMin.Click += delegate(object _, EventArgs _1) { WindowState = FormWindowState.Minimized; };
-            _btnMax.Click += delegate(object _, EventArgs _1) { ToggleMaximize(); };
-            _btnClose.Click += delegate(object _, EventArgs _1) { Close(); };
+            _btnMin.Click += delegate { WindowState = FormWindowState.Minimized; };
+            _btnMax.Click += delegate { ToggleMaximize(); };
+            _btnClose.Click += delegate { Close(); };
             foreach (IconButton b in new[] { _btnMin, _btnMax, _btnClose })
             {
                 b.Size = new Size(46, 32); b.Radius = 8; b.IconSize = 15;
@@ -136,7 +135,7 @@ namespace ExcelMerger.Forms
         private void AddNav(Glyph icon, string title, string desc, Action onClick)
         {
             var nav = new NavButton { Icon = icon, Title = title, Description = desc, Width = SidebarW };
-            nav.Click += delegate(object _, EventArgs _1) { onClick(); };
+            nav.Click += delegate { onClick(); };
             _sidebar.Controls.Add(nav);
             _navs.Add(nav);
             _navTitles.Add(title);
